@@ -1,0 +1,19 @@
+using System.Security;
+using CspParameters = System.Security.Cryptography.CspParameters;
+
+
+namespace IxriVan.Crypto.CryptoAPI
+{
+    /// <summary>
+    /// Abstract with protected constructors; only subclasses are ever created.
+    /// </summary>
+    internal abstract class CAPIMethods : CAPIUnsafe
+    {
+        protected CAPIMethods() { }
+    }
+
+    internal abstract class CAPINative : CAPIBase
+	{
+        protected CAPINative() { }
+	}       
+}

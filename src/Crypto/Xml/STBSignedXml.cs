@@ -1,0 +1,194 @@
+using System;
+using System.Xml;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+
+using IxriVan.Crypto.CryptoAPI;
+
+namespace IxriVan.Crypto.Xml
+{
+    /// <summary>
+    /// Signs elements of one XmlDocument in place and checks signatures in it. The signature is
+    /// added beside the first referenced element.
+    /// </summary>
+    public sealed class STBSignedXml
+    {
+        private readonly XmlDocument _document;
+        private readonly VerifyOptions _options;
+
+        /// <summary>
+        /// Default options are certificate checking in offline mode.
+        /// </summary>
+        public STBSignedXml(string xml)
+            : this(xml, VerifyOptions.CheckCertificate | VerifyOptions.OfflineVerify) { }
+
+        public STBSignedXml(XmlDocument xmlDoc)
+        {
+            if (xmlDoc == null)
+                throw new ArgumentNullException("xmlDoc");
+
+            _document = xmlDoc;
+            _options = VerifyOptions.CheckCertificate | VerifyOptions.OfflineVerify;
+        }
+
+        public STBSignedXml(string xml, VerifyOptions options)
+        {
+            _document = new XmlDocument();
+            // Malformed XML throws here and is not caught.
+            _document.LoadXml(xml);
+            _options = options;
+        }
+
+        /// <summary>
+        /// A new collection is built on each access.
+        /// </summary>
+        public STBXmlSignatureCollection Signatures
+            => _document != null ? new STBXmlSignatureCollection(_document, _options) : new STBXmlSignatureCollection();
+
+        public string GetXml()
+        {
+            return _document.InnerXml;
+        }
+
+        public int ComputeSignature(X509Certificate2 certificate, string[] references)
+        {
+            return ComputeSignature(certificate, references, SignatureOptions.FullSignature);
+        }
+
+        public int ComputeSignature(X509Certificate2 certificate, string[] references, SignatureOptions options)
+        {
+            return _ComputeSignature(certificate, references, options);
+        }
+
+        /// <summary>
+        /// Return codes: 0 success; -3 no certificate or no public key id; -4 no references; -13 no
+        /// signature or digest method for the certificate; -1 any exception, which is logged. An
+        /// empty references array fails at references[0] and returns -1.
+        /// </summary>
+        private int _ComputeSignature(X509Certificate2 certificate, string[] references, SignatureOptions options)
+        {
+            try
+            {
+                if (certificate == null)
+                    return -3;
+
+                var signedXml = new SignedXmlWithId(_document);
+
+                if (references == null) // Если не указаны ссылки
+                    return -4;
+
+                string signatureMethod = CertificateUtils.GetSignatureMethod(certificate);
+                string digestMethod = CertificateUtils.GetDigestMethod(certificate);
+                if (signatureMethod == null || digestMethod == null)
+                    return -13;
+
+                // Пока только одна подпись
+                signedXml.Signature.Id = "SID-" + references[0];
+                // Ids derive from the first reference. For "doc1" the signature Id is "SID-doc1"
+                // and the time object Id is "TSID-doc1".
+                signedXml.Signature.SignedInfo.SignatureMethod = CertificateUtils.GetSignatureMethod(certificate);
+
+                // Добавляем ссылки на подписываемые блоки
+                foreach (string referenceElement in references)
+                {
+                    // A "#id" URI is resolved through SignedXmlWithId.GetIdElement. An ambiguous
+                    // id throws there and ends up as -1.
+                    var reference = new Reference("#" + referenceElement);
+                    reference.DigestMethod = digestMethod;
+                    // Canonical XML without comments is applied before hashing each element.
+                    reference.AddTransform(new XmlDsigC14NTransform(false));
+                    signedXml.AddReference(reference);
+                }
+
+                // Добавляем время в подпись
+                if ((options & SignatureOptions.IncludeTimeStamp) != 0)
+                {
+                    // The signing time goes into a SignatureProperty whose Target is the signature
+                    // Id. It is wrapped in an Object, and that Object is itself referenced, so the
+                    // time is covered by the signature value.
+                    var properties = new SignatureProperties();
+
+                    var property = new SignatureProperty(null, signedXml.Signature.Id,
+                        new STBXmlSigningTime(DateTime.UtcNow).GetNodes());
+                    properties.AddProperty(property);
+
+                    var dataObject = new DataObject
+                    {
+                        Data = properties.GetNodes(),
+                        Id = "T" + signedXml.Signature.Id
+                    };
+
+                    signedXml.AddObject(dataObject);
+
+                    // The time reference is added after the element references, so it is always
+                    // the last one.
+                    var timeReference = new Reference
+                    {
+                        Uri = "#T" + signedXml.Signature.Id,
+                        DigestMethod = digestMethod
+                    };
+                    timeReference.AddTransform(new XmlDsigC14NTransform(false));
+                    signedXml.AddReference(timeReference);
+                }
+
+                //Добавляем информацию об издателе сертификата в подпись
+                var keyInfoData = new KeyInfoX509Data();
+                // The certificate and issuer serial are embedded only with IncludeCertificate. The
+                // subject key id below is always added.
+                if ((options & SignatureOptions.IncludeCertificate) != 0)
+                {
+                    keyInfoData.AddCertificate(new X509Certificate(certificate.RawData));
+                    keyInfoData.AddIssuerSerial(certificate.Issuer, certificate.SerialNumber);
+                }
+
+                var subjectKeyId = Utils.GetPublicKeyId(certificate);
+                if (subjectKeyId == null)
+                    return -3;
+                keyInfoData.AddSubjectKeyId(subjectKeyId);
+
+                var keyInfo = new KeyInfo();
+                keyInfo.AddClause(keyInfoData);
+                signedXml.KeyInfo = keyInfo;
+
+                Log.Info("SignedInfo: SignatureMethod = {0}", signedXml.SignatureMethod);
+
+                // The private key is disposed once the signature is computed.
+                using (AsymmetricAlgorithm key = CertificateUtils.GetPrivateKey(certificate))
+                {
+                    signedXml.SigningKey = key;
+
+                    // Вычисляем подпись и добавляем в XML документ
+                    signedXml.ComputeSignature();
+
+                    // The signature is appended as the last child of the referenced element's
+                    // parent, outside the element, so the element's digest stays valid. An id that
+                    // finds no element throws here and returns -1.
+                    signedXml.GetIdElement(_document, references[0]).ParentNode.
+                        AppendChild(signedXml.GetXml());
+                }
+
+                return 0;
+            }
+            catch (Exception ex)
+            {
+                Log.Error("Сообщение об ошибке: {0}", ex);
+                return -1;
+            }
+        }
+
+        public int CheckSignature(string signature, VerifyOptions options)
+        {
+            var signedXml = new SignedXmlWithId(_document);
+
+            // Загружаем подпись
+            var sigDocument = new XmlDocument();
+            // Malformed signature XML throws here and is not caught.
+            sigDocument.LoadXml(signature);
+            signedXml.LoadXml(sigDocument.DocumentElement);
+
+            // Возвращаем статус
+            return new STBXmlSignature(signedXml, options).Status;
+        }
+    }
+}
