@@ -171,6 +171,7 @@ namespace IxriVan
             {
                 SeldarexHelper.AddMessageTask("Ошибка при получении XML-файла из Системы SELDAREX (url: " + parameters["url"] + "). Подробности " + ex.GetType().Name + ": " + ex.Message);
                 xml = null;
+                SetError("Ошибка. Смотрите сообщение в IxriVan");
             }
 
             if (xml!=null)

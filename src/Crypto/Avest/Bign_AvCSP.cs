@@ -300,6 +300,84 @@ namespace IxriVan.Crypto.Avest
         }
 
         /// <summary>
+        /// Подписывает готовое значение хэша ключом AT_SIGNATURE контекста hProv.
+        /// </summary>
+        private static unsafe byte[] _SignHash(SafeProvHandle hProv, byte[] hash)
+        {
+            var safeHHash = SafeHashHandle.InvalidHandle;
+            if (!CAPISafe.CryptCreateHash(hProv, 0x8033, SafeKeyHandle.InvalidHandle, 0, ref safeHHash))
+            {
+                throw new CryptographicException(Marshal.GetLastWin32Error());
+            }
+
+            var ptrHashValue = Utils.ByteToPtr(hash);
+            try
+            {
+                if (!CAPISafe.CryptSetHashParam(safeHHash, CAPIConstants.HP_HASHVAL, ptrHashValue.DangerousGetHandle(), 0))
+                {
+                    throw new CryptographicException(Marshal.GetLastWin32Error());
+                }
+
+                // First call with a null buffer only asks for the signature size.
+                uint cbSignature = 0;
+                if (!CAPISafe.CryptSignHash(safeHHash, CAPIConstants.AT_SIGNATURE, null, 0, IntPtr.Zero, new IntPtr(&cbSignature)))
+                {
+                    throw new CryptographicException(Marshal.GetLastWin32Error());
+                }
+                using (var ptrSignature = Utils.LocalAlloc(0, new IntPtr(cbSignature)))
+                {
+                    if (!CAPISafe.CryptSignHash(safeHHash, CAPIConstants.AT_SIGNATURE, null, 0, ptrSignature.DangerousGetHandle(), new IntPtr(&cbSignature)))
+                    {
+                        throw new CryptographicException(Marshal.GetLastWin32Error());
+                    }
+                    return Utils.PtrToByte(ptrSignature.DangerousGetHandle(), cbSignature);
+                }
+            }
+            finally
+            {
+                ptrHashValue.Close();
+                safeHHash.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Импортирует открытый ключ (OID алгоритма, параметры, значение ключа) в контекст hProv.
+        /// </summary>
+        private static SafeKeyHandle _ImportPublicKeyInfo(SafeProvHandle hProv, string oid, byte[] parameters, byte[] key)
+        {
+            var ptrParameters = Utils.ByteToPtr(parameters);
+            var ptrKey = Utils.ByteToPtr(key);
+            var info = new CAPIBase.CERT_PUBLIC_KEY_INFO();
+            info.Algorithm.pszObjId = oid;
+            info.Algorithm.Parameters.cbData = (uint)parameters.Length;
+            info.Algorithm.Parameters.pbData = ptrParameters.DangerousGetHandle();
+            info.PublicKey.cbData = (uint)key.Length;
+            info.PublicKey.pbData = ptrKey.DangerousGetHandle();
+            var ptrInfo = Utils.LocalAlloc(0, new IntPtr(Marshal.SizeOf(info)));
+            Marshal.StructureToPtr(info, ptrInfo.DangerousGetHandle(), false);
+            try
+            {
+                var safeHKey = SafeKeyHandle.InvalidHandle;
+                if (!CAPISafe.CryptImportPublicKeyInfo(
+                        hProv,
+                        CAPIConstants.PKCS_7_ASN_ENCODING | CAPIConstants.X509_ASN_ENCODING,
+                        ptrInfo.DangerousGetHandle(),
+                        ref safeHKey))
+                {
+                    throw new CryptographicException(Marshal.GetLastWin32Error());
+                }
+                return safeHKey;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(ptrInfo.DangerousGetHandle(), typeof(CAPIBase.CERT_PUBLIC_KEY_INFO));
+                ptrInfo.Close();
+                ptrKey.Close();
+                ptrParameters.Close();
+            }
+        }
+
+        /// <summary>
         /// Возвращает значение SubjectKeyIdentifier открытого ключа.
         /// </summary>
         public string GetPublicKeyId()

@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using IxriVan.Crypto.CryptoAPI;
@@ -121,6 +122,52 @@ namespace IxriVan.Crypto.Avest
             finally
             {
                 ptrData.Close();
+            }
+        }
+
+        /// <summary>
+        /// Читает значение хэша (HP_HASHVAL) и закрывает идентификатор хэша.
+        /// </summary>
+        private static unsafe byte[] _EndHash(SafeHashHandle hHash)
+        {
+            try
+            {
+                uint cbHash = 0;
+                if (!CAPISafe.CryptGetHashParam(hHash, CAPIBase.HP_HASHVAL, IntPtr.Zero, new IntPtr(&cbHash), 0))
+                {
+                    throw new CryptographicException(Marshal.GetLastWin32Error());
+                }
+                using (var ptrHash = Utils.LocalAlloc(0, new IntPtr(cbHash)))
+                {
+                    if (!CAPISafe.CryptGetHashParam(hHash, CAPIBase.HP_HASHVAL, ptrHash.DangerousGetHandle(), new IntPtr(&cbHash), 0))
+                    {
+                        throw new CryptographicException(Marshal.GetLastWin32Error());
+                    }
+                    return Utils.PtrToByte(ptrHash.DangerousGetHandle(), cbHash);
+                }
+            }
+            finally
+            {
+                hHash.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Устанавливает вектор инициализации (HP_INIT_VECTOR) объекта хэша.
+        /// </summary>
+        private static void _SetInitVector(SafeHashHandle hHash, byte[] initVector)
+        {
+            var ptrInitVector = Utils.ByteToPtr(initVector);
+            try
+            {
+                if (!CAPISafe.CryptSetHashParam(hHash, AvCSP.HP_INIT_VECTOR, ptrInitVector.DangerousGetHandle(), 0))
+                {
+                    throw new CryptographicException(Marshal.GetLastWin32Error());
+                }
+            }
+            finally
+            {
+                ptrInitVector.Close();
             }
         }
     }

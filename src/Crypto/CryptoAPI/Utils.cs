@@ -459,6 +459,15 @@ namespace IxriVan.Crypto.CryptoAPI
         }
 
         /// <summary>
+        /// Идентификатор ключа сертификата (расширение SubjectKeyIdentifier); null, если его нет.
+        /// </summary>
+        internal static string GetPublicKeyId(X509Certificate2 certificate)
+        {
+            var extension = certificate.Extensions["2.5.29.14"] as X509SubjectKeyIdentifierExtension;
+            return extension?.SubjectKeyIdentifier;
+        }
+
+        /// <summary>
         /// Получить закрытый ключ
         /// </summary>
         /// <param name="certificate"></param>

@@ -15,5 +15,13 @@ namespace IxriVan.Crypto.CryptoAPI
     internal abstract class CAPINative : CAPIBase
 	{
         protected CAPINative() { }
-	}       
+	}
+
+    /// <summary>
+    /// Конкретный класс, через который Utils вызывает объявления CAPIMethods.
+    /// </summary>
+    internal sealed class CAPI : CAPIMethods
+    {
+        internal const uint CERT_STORE_ADD_REPLACE_EXISTING = 3;
+    }
 }

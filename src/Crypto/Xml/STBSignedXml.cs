@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 
+using IxriVan.Crypto.Avest;
 using IxriVan.Crypto.CryptoAPI;
 
 namespace IxriVan.Crypto.Xml
@@ -16,6 +17,15 @@ namespace IxriVan.Crypto.Xml
     {
         private readonly XmlDocument _document;
         private readonly VerifyOptions _options;
+
+        /// <summary>
+        /// Регистрирует URI алгоритмов подписи и хэширования, которые пишет и читает SignedXml.
+        /// </summary>
+        static STBSignedXml()
+        {
+            CryptoConfig.AddAlgorithm(typeof(Bign_AvCSP_SignatureDescription), "http://www.w3.org/2001/04/xmldsig-more#bign-with-hbelt");
+            CryptoConfig.AddAlgorithm(typeof(HBelt_AvCSP), "http://www.w3.org/2001/04/xmldsig-more#hbelt");
+        }
 
         /// <summary>
         /// Default options are certificate checking in offline mode.

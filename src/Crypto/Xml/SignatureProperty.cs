@@ -67,7 +67,7 @@ namespace IxriVan.Crypto.Xml
 			// as the SignatureProperties element that holds it.
 			XmlNode nodeProperty =
 				document.AppendChild(document.CreateElement("SignatureProperty",
-					SignedXml.XmlDsigNamespaceUrl));
+					System.Security.Cryptography.Xml.SignedXml.XmlDsigNamespaceUrl));
 
 			// Id is optional, so a null or empty Id writes no attribute at all.
 			if (!string.IsNullOrEmpty(_id))

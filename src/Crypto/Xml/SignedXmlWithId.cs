@@ -9,7 +9,7 @@ namespace IxriVan.Crypto.Xml
 	/// Resolves reference ids through Id, id or ID attributes, and rejects an id that matches more
 	/// than one element.
 	/// </summary>
-	public class SignedXmlWithId : SignedXml
+	public class SignedXmlWithId : System.Security.Cryptography.Xml.SignedXml
 	{
 		public SignedXmlWithId(XmlDocument xml) : base(xml) { }
 
