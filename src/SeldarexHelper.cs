@@ -127,12 +127,12 @@ namespace IxriVan
                 signerId = n.InnerText;
             }
 
-            // An ID of 32 or more characters without hyphens gets three inserted, highest offset
-            // first, so the lower offsets still point into the original text. Example:
-            // "0123456789abcdef0123456789abcdef" becomes "01234567-89abcdef-0123-456789abcdef".
+            // An ID of 32 or more characters without hyphens gets four inserted, in GUID form,
+            // highest offset first, so the lower offsets still point into the original text.
+            // Example: "0123456789abcdef0123456789abcdef" becomes "01234567-89ab-cdef-0123-456789abcdef".
             if (!signerId.Contains("-") && signerId.Length >= 32)
             {
-                signerId = signerId.Insert(20, "-").Insert(16, "-").Insert(8, "-");
+                signerId = signerId.Insert(20, "-").Insert(16, "-").Insert(12, "-").Insert(8, "-");
             }
 
             AddMessageTask("DocumentID: " + signerId);

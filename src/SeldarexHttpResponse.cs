@@ -30,7 +30,15 @@ namespace IxriVan
 
         internal String GetJsonResponse()
         {
-            BuildResponse();
+            try
+            {
+                BuildResponse();
+            }
+            catch (Exception ex)
+            {
+                SeldarexHelper.AddMessageTask("Ошибка при обработке запроса. Подробности (" + ex.GetType().Name + "): " + ex.Message);
+                SetError("Ошибка. Смотрите сообщение в IxriVan");
+            }
             var jsonSer = new DataContractJsonSerializer(this.GetType());
             MemoryStream aStream = new MemoryStream();
             jsonSer.WriteObject(aStream, this);
@@ -169,7 +177,7 @@ namespace IxriVan
             }
             catch (Exception ex)
             {
-                SeldarexHelper.AddMessageTask("Ошибка при получении XML-файла из Системы SELDAREX (url: " + parameters["url"] + "). Подробности " + ex.GetType().Name + ": " + ex.Message);
+                SeldarexHelper.AddMessageTask("Ошибка при получении XML-файла из Системы SELDAREX (url: " + (parameters.ContainsKey("url") ? parameters["url"] : "") + "). Подробности " + ex.GetType().Name + ": " + ex.Message);
                 xml = null;
                 SetError("Ошибка. Смотрите сообщение в IxriVan");
             }

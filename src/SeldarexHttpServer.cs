@@ -69,7 +69,7 @@ namespace IxriVan
                             break;
                         default:
                             builder.Append("Not found");
-                            builder.AppendFormat("<div>Path: {0}</div>", request.RawUrl);
+                            builder.AppendFormat("<div>Path: {0}</div>", WebUtility.HtmlEncode(request.RawUrl));
                             response.ContentType = "text/html; charset=utf-8";
                             response.StatusCode = 404;
                             response.StatusDescription = "Not Found";

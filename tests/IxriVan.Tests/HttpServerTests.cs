@@ -56,10 +56,20 @@ namespace IxriVan.Tests
         }
 
         [Fact]
-        public void UnknownPathAnswers404AndOptionsThePreflightHeader()
+        public void R1WithoutUrlFailsAndTheServiceGoesOn()
         {
-            using (HttpWebResponse response = ProgramFixture.Request("GET", "/r9"))
+            Assert.False(ProgramFixture.Call("GET", "/r1").Success);
+            Assert.True(ProgramFixture.Call("GET", "/r0").Success);
+        }
+
+        [Fact]
+        public void UnknownPathAnswers404WithThePathEncodedAndOptionsThePreflightHeader()
+        {
+            using (HttpWebResponse response = ProgramFixture.Request("GET", "/r9?a=1&b=2"))
+            {
                 Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+                Assert.Contains("<div>Path: /r9?a=1&amp;b=2</div>", new System.IO.StreamReader(response.GetResponseStream()).ReadToEnd());
+            }
             using (HttpWebResponse response = ProgramFixture.Request("OPTIONS", "/r4"))
                 Assert.Equal("Content-Type", response.Headers["Access-Control-Allow-Headers"]);
         }

@@ -47,7 +47,7 @@ namespace IxriVan.Tests
         [InlineData("<GoodsDeclaration" + Ns + "><csdo:EDocId>D-1</csdo:EDocId><casdo:DeclarationKindCode>ИМ</casdo:DeclarationKindCode></GoodsDeclaration>", "DT", "D-1")]
         [InlineData("<CustomsValueDeclaration" + Ns + "><csdo:EDocId>C-1</csdo:EDocId><casdo:CVDFormCode>1</casdo:CVDFormCode></CustomsValueDeclaration>", "DTC1", "C-1")]
         [InlineData("<CustomsValueDeclaration" + Ns + "><csdo:EDocId>C-2</csdo:EDocId><casdo:CVDFormCode>2</casdo:CVDFormCode></CustomsValueDeclaration>", "DTC2", "C-2")]
-        [InlineData("<Stat_CU" + Ns + "><cat_ru:DocumentID>0123456789abcdef0123456789abcdef</cat_ru:DocumentID></Stat_CU>", "SD", "01234567-89abcdef-0123-456789abcdef")]
+        [InlineData("<Stat_CU" + Ns + "><cat_ru:DocumentID>0123456789abcdef0123456789abcdef</cat_ru:DocumentID></Stat_CU>", "SD", "01234567-89ab-cdef-0123-456789abcdef")]
         public void SignPicksContainerAndSignerId(string xml, string container, string signerId)
         {
             Assert.True(SeldarexHelper.Sign(ref xml));
