@@ -105,7 +105,8 @@ namespace IxriVan.Crypto
 		{
 			if (string.IsNullOrEmpty(keyId))
 			{
-				return GetCertificate(GetPrivateKey());
+				using (AsymmetricAlgorithm key = GetPrivateKey())
+					return GetCertificate(key);
 			}
 			// A value of 40 characters after removing spaces is treated as a hex subject key
 			// identifier of 20 bytes. Anything else is matched against the SERIALNUMBER subject
@@ -199,7 +200,9 @@ namespace IxriVan.Crypto
                     return null;
             }
 
-            X509Certificate2 cert = GetCertificate(GetPrivateKey(selectedContainerName));
+            X509Certificate2 cert;
+            using (AsymmetricAlgorithm key = GetPrivateKey(selectedContainerName))
+                cert = GetCertificate(key);
             if (cert == null)
             {
                 MessageBox.Show(Form.ActiveForm, String.Format("Сертификат, ассоциированный с криптоконтейнером \"{0}\", не найден. Проверьте настройки ПО Avest в программе \"Персональный менеджер сертификатов\".", selectedContainerName), "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);

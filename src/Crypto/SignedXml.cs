@@ -114,7 +114,7 @@ namespace IxriVan.Crypto
 			}
 			catch (Exception exception)
 			{
-				Log.Error("Сообщение об ошибке: {0}", exception);
+				Log.Error(string.Format("Сообщение об ошибке: {0}", exception));
 				return (int) ErrorCode.InternalError;
 			}
 		}
@@ -135,13 +135,13 @@ namespace IxriVan.Crypto
 				if (signature == null)
 					return;
 
-				SignedXmlUIForm form = new SignedXmlUIForm(signature);
-				// FromHandle returns null when the handle does not belong to a WinForms control.
-				form.ShowDialog(Control.FromHandle(handle));
+				using (SignedXmlUIForm form = new SignedXmlUIForm(signature))
+					// FromHandle returns null when the handle does not belong to a WinForms control.
+					form.ShowDialog(Control.FromHandle(handle));
 			}
 			catch (Exception exception)
 			{
-				Log.Error("Сообщение об ошибке: {0}", exception);
+				Log.Error(string.Format("Сообщение об ошибке: {0}", exception));
 			}
 		}
 

@@ -229,7 +229,7 @@ BOOL CryptReleaseContext(uintptr_t hProv, DWORD dwFlags)
 }
 
 /* Только PP_ENUMCONTAINERS. Запрос размера даёт длину самого длинного имени; при копировании
- * остаток буфера обнуляется, а его размер *pdwDataLen не меняется. */
+ * в *pdwDataLen записывается длина скопированного имени с нулём, как в CryptoAPI. */
 BOOL CryptGetProvParam(uintptr_t hProv, DWORD dwParam, unsigned char *pbData, DWORD *pdwDataLen, DWORD dwFlags)
 {
     PROV *prov = (PROV *)hProv;
@@ -253,7 +253,7 @@ BOOL CryptGetProvParam(uintptr_t hProv, DWORD dwParam, unsigned char *pbData, DW
     } else if (strlen(names[prov->cursor]) + 1 > *pdwDataLen) {
         ok = fail(ERROR_MORE_DATA);
     } else {
-        memset(pbData, 0, *pdwDataLen);
+        *pdwDataLen = (DWORD)strlen(names[prov->cursor]) + 1;
         strcpy((char *)pbData, names[prov->cursor++]);
     }
     free_names(names, count);

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Xml;
 using System.Windows.Forms;
 using IxriVan.Crypto;
 using IxriVan.Crypto.Avest;
@@ -36,6 +37,26 @@ namespace IxriVan.Tests
             Assert.Equal((int)ErrorCode.InvalidSignature, signedXml.VerifyXml(xml.Replace("Проверка", "Подмена"), "SID-V-1", 0));
             Assert.Equal((int)ErrorCode.CannotFindSignatureDataCorrespondingSelector, signedXml.VerifyXml(xml, "SID-X", 0));
             Assert.Equal((int)ErrorCode.WrongArgument, signedXml.VerifyXml("", "SID-V-1", 0));
+            Assert.Equal((int)ErrorCode.InternalError, signedXml.VerifyXml("<a>", "SID-V-1", 0));
+        }
+
+        [Fact]
+        public void VerifyXmlJudgesTheCertificateNowWhenTheTimeIsUnsigned()
+        {
+            string xml = Signed().Replace("</KeyInfo>", "</KeyInfo><Object><SigningTime>2000-01-01T00:00:00Z</SigningTime></Object>");
+
+            Assert.Equal((int)ErrorCode.OperationSucceeded, new Crypto.SignedXml().VerifyXml(xml, "SID-V-1", (uint)VerifyOptions.CheckCertificate));
+        }
+
+        [Fact]
+        public void VerifyXmlKeepsTheWhitespaceThatWasSigned()
+        {
+            var doc = new XmlDocument { PreserveWhitespace = true };
+            doc.LoadXml("<Doc>\n  <Data ID=\"W-1\">\n    <Item>1</Item>\n  </Data>\n</Doc>");
+            var signed = new STBSignedXml(doc);
+
+            Assert.Equal(0, signed.ComputeSignature(CertificateUtils.MtGetValidCertificate(), new[] { "W-1" }, SignatureOptions.IncludeCertificate));
+            Assert.Equal((int)ErrorCode.OperationSucceeded, new Crypto.SignedXml().VerifyXml(signed.GetXml(), "SID-W-1", 0));
         }
 
         [Fact]
@@ -43,6 +64,7 @@ namespace IxriVan.Tests
         {
             STBXmlSignature signature = new STBSignedXml(Signed()).Signatures["SID-V-1"];
 
+            new Crypto.SignedXml().DisplayXml("<a>", "SID-V-1", IntPtr.Zero);
             using (var form = new SignedXmlUIForm(signature))
             {
                 form.Show();
@@ -67,7 +89,24 @@ namespace IxriVan.Tests
             }
             byte[] plain = new STB_1176_1_AvCSP().ComputeHash(data);
             Assert.NotEqual(plain, new STB_1176_1_AvCSP().ComputeHash(other));
-            Assert.NotEqual(plain, new STB_1176_1_AvCSP(initVector).ComputeHash(data));
+            var withInitVector = new STB_1176_1_AvCSP(initVector);
+            Assert.NotEqual(plain, withInitVector.ComputeHash(data));
+            Assert.Equal(new STB_1176_1_AvCSP(initVector).ComputeHash(data), withInitVector.ComputeHash(data));
+        }
+
+        [Fact]
+        public void ContainersAreListedWhateverTheirNameLength()
+        {
+            Assert.NotNull(CertificateUtils.MtGetValidCertificate());
+            fixture.MakeContainer("user1-second");
+            try
+            {
+                Assert.Equal(new[] { "user1", "user1-second" }, Utils.GetContainersList(AvCSP.StaticProv));
+            }
+            finally
+            {
+                System.IO.File.Delete(System.IO.Path.Combine(fixture.Folder, "token", "user1-second"));
+            }
         }
 
         [Fact]

@@ -26,17 +26,25 @@ namespace IxriVan.Tests
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, "config"));
             Environment.SetEnvironmentVariable("AVEST_TOKEN_DIR", Path.Combine(Folder, "token"));
+            MakeContainer("user1");
+            Certificate = new X509Certificate2(Path.Combine(Folder, "user1.cer"));
+            AddToStore(new X509Store(), Certificate);
+            AddToStore(new X509Store(StoreName.Root, StoreLocation.CurrentUser), new X509Certificate2(Path.Combine(Folder, "ca.cer")));
+            server.Start();
+        }
+
+        /// <summary>
+        /// Контейнер на носителе и его сертификат (в Folder) от mktoken.
+        /// </summary>
+        public void MakeContainer(string name)
+        {
             var tool = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mktoken"),
-                "user1 \"/CN=" + Subject + "/serialNumber=BY1234567\" -1 365 " + Folder) { UseShellExecute = false };
+                name + " \"/CN=" + Subject + "/serialNumber=BY1234567\" -1 365 " + Folder) { UseShellExecute = false };
             using (Process process = Process.Start(tool))
             {
                 process.WaitForExit();
                 Assert.Equal(0, process.ExitCode);
             }
-            Certificate = new X509Certificate2(Path.Combine(Folder, "user1.cer"));
-            AddToStore(new X509Store(), Certificate);
-            AddToStore(new X509Store(StoreName.Root, StoreLocation.CurrentUser), new X509Certificate2(Path.Combine(Folder, "ca.cer")));
-            server.Start();
         }
 
         private static void AddToStore(X509Store store, X509Certificate2 certificate)

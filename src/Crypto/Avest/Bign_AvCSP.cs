@@ -138,9 +138,16 @@ namespace IxriVan.Crypto.Avest
 
             var safeKeyHandle = SafeKeyHandle.InvalidHandle;
             // Builds the key from the certificate's algorithm OID, parameters and key value; a
-            // null pubKey throws before any handle is wrapped, leaving safeProvHandle to its
-            // finalizer.
-            safeKeyHandle = _ImportPublicKeyInfo(safeProvHandle, pubKey.Oid.Value, pubKey.EncodedParameters.RawData, pubKey.EncodedKeyValue.RawData);
+            // null pubKey or a failed import closes safeProvHandle and rethrows.
+            try
+            {
+                safeKeyHandle = _ImportPublicKeyInfo(safeProvHandle, pubKey.Oid.Value, pubKey.EncodedParameters.RawData, pubKey.EncodedKeyValue.RawData);
+            }
+            catch
+            {
+                safeProvHandle.Dispose();
+                throw;
+            }
 
             return new Bign_AvCSP(safeProvHandle, safeKeyHandle);
         }
@@ -287,13 +294,12 @@ namespace IxriVan.Crypto.Avest
                 // A false result means the signature does not match; it is returned, not thrown.
                 var result = CAPISafe.CryptVerifySignature(safeHHash, ptrSignature.DangerousGetHandle(), (uint)rgbSignature.Length, hKey, null, 0);
                 Log.Debug(string.Format("Bign_AvCSP._VerifyHash: CryptVerifySignature succeeded. provHandle = {0}, hashHandle = {1}, result = {2}", hProv.DangerousGetHandle(), safeHHash.DangerousGetHandle(), result));
-                // The hash handle is disposed only on the success path; if an exception is thrown
-                // it is left to its finalizer.
-                safeHHash.Dispose();
                 return result;
             }
             finally
             {
+                // The hash handle is disposed on every path, including a thrown exception.
+                safeHHash.Dispose();
                 ptrSignature.Close();
                 ptrHashValue.Close();
             }

@@ -11,6 +11,7 @@ namespace IxriVan.Crypto.Avest
     public sealed partial class STB_1176_1_AvCSP: HashAlgorithm
     {
         private SafeHashHandle _safeHashHandle = SafeHashHandle.InvalidHandle;
+        private byte[] _initVector;
 
         /// <summary>
         /// Cтандартная инициализация.
@@ -39,18 +40,20 @@ namespace IxriVan.Crypto.Avest
         }
 
         /// <summary>
-        /// The init vector is applied only to the handle made by the constructor.
+        /// The init vector is applied to the handle made by the constructor and to each handle
+        /// recreated later.
         /// </summary>
         public STB_1176_1_AvCSP(byte[] initVector)
             : this()
         {
+            _initVector = initVector;
             _SetInitVector(_safeHashHandle, initVector);
         }
 
         protected override void HashCore(byte[] array, int ibStart, int cbSize)
         {
-            // A handle recreated here after Initialize or a finished hash does not get the
-            // constructor's init vector, so later hashes use the provider default.
+            // A handle recreated here after Initialize or a finished hash gets the constructor's
+            // init vector again.
             if (_safeHashHandle.IsInvalid || _safeHashHandle.IsClosed)
             {
                 var safeHHash = SafeHashHandle.InvalidHandle;
@@ -71,6 +74,8 @@ namespace IxriVan.Crypto.Avest
                 Log.Debug(
                     string.Format("STB_1176_1_AvCSP.Initialize: CryptCreateHash succeeded. provHandle = {0}, hashHandle = {1}", 
                     AvCSP.StaticProv.DangerousGetHandle(), _safeHashHandle.DangerousGetHandle()));
+                if (_initVector != null)
+                    _SetInitVector(_safeHashHandle, _initVector);
             }
             _HashData(_safeHashHandle, array, ibStart, cbSize);
         }

@@ -22,6 +22,7 @@ namespace IxriVan.Crypto.CryptoAPI
         internal const uint CRYPT_ACQUIRE_USE_PROV_INFO_FLAG = 0x00000002;
         internal const uint CRYPT_ACQUIRE_COMPARE_KEY_FLAG = 0x00000004;
         internal const uint CERT_SYSTEM_STORE_CURRENT_USER = (1 << 16);
+        internal const uint CERT_SYSTEM_STORE_LOCAL_MACHINE = (2 << 16);
         internal const uint CERT_STORE_CTRL_COMMIT = 3;
 
         [StructLayout(LayoutKind.Sequential)]

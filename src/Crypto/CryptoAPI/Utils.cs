@@ -281,8 +281,9 @@ namespace IxriVan.Crypto.CryptoAPI
             // it.
             new StorePermission(StorePermissionFlags.AllFlags).Assert();
 
-            // The store is opened by name under the current user's system stores.
-            SafeCertStoreHandle safeCertStoreHandle = CAPI.CertOpenStore((IntPtr)(13), CAPIBase.X509_ASN_ENCODING | CAPIBase.PKCS_7_ASN_ENCODING, IntPtr.Zero, CAPIBase.CERT_SYSTEM_STORE_CURRENT_USER, storeName);
+            // The store is opened by name under the local machine's system stores for
+            // StoreLocation.LocalMachine, otherwise under the current user's.
+            SafeCertStoreHandle safeCertStoreHandle = CAPI.CertOpenStore((IntPtr)(13), CAPIBase.X509_ASN_ENCODING | CAPIBase.PKCS_7_ASN_ENCODING, IntPtr.Zero, storeLocation == StoreLocation.LocalMachine ? CAPIBase.CERT_SYSTEM_STORE_LOCAL_MACHINE : CAPIBase.CERT_SYSTEM_STORE_CURRENT_USER, storeName);
             if ((safeCertStoreHandle == null) || (safeCertStoreHandle.IsInvalid))
             {
                 Log.Debug(String.Format("Utils.AddCrlToStore: CertOpenStore failed. storeName = {0}", storeName));
@@ -367,7 +368,8 @@ namespace IxriVan.Crypto.CryptoAPI
             // Passing IntPtr.Zero as the parent gives a dialog with no owner window.
             if (certificate == null) throw new ArgumentNullException("certificate");
 
-            DisplayX509Certificate(GetCertContext(certificate), IntPtr.Zero);
+            using (SafeCertContextHandle safeCertContext = GetCertContext(certificate))
+                DisplayX509Certificate(safeCertContext, IntPtr.Zero);
         }
 
         /// <summary>
@@ -381,7 +383,8 @@ namespace IxriVan.Crypto.CryptoAPI
         {
             if (certificate == null) throw new ArgumentNullException("certificate");
 
-            DisplayX509Certificate(GetCertContext(certificate), hwndParent);
+            using (SafeCertContextHandle safeCertContext = GetCertContext(certificate))
+                DisplayX509Certificate(safeCertContext, hwndParent);
         }
 
         /// <summary>
@@ -480,19 +483,21 @@ namespace IxriVan.Crypto.CryptoAPI
             uint dwKeySpec = 0;
             bool bReleaseContext = false;
 
-            SafeCertContextHandle safeCertContext = GetCertContext(certificate);
-            Log.Debug(String.Format("Utils.GetPrivateKey: CryptAcquireCertificatePrivateKey. certHandle = {0}, safeCryptProvHandle = {1}", safeCertContext.DangerousGetHandle(), safeCryptProvHandle.DangerousGetHandle()));
-
-            // The key container is found from the certificate's provider-info property. The
-            // compare flag requires its public key to match the certificate.
-            if (!(
-                CAPISafe.CryptAcquireCertificatePrivateKey(safeCertContext, CAPIBase.CRYPT_ACQUIRE_USE_PROV_INFO_FLAG | CAPIBase.CRYPT_ACQUIRE_COMPARE_KEY_FLAG, IntPtr.Zero, ref safeCryptProvHandle, ref dwKeySpec, ref bReleaseContext)
-                ))
+            using (SafeCertContextHandle safeCertContext = GetCertContext(certificate))
             {
-                Log.Debug(String.Format("Utils.GetPrivateKey: CryptAcquireCertificatePrivateKey failed. certHandle = {0}, safeCryptProvHandle = {1}", safeCertContext.DangerousGetHandle(), safeCryptProvHandle.DangerousGetHandle()));
-                throw new CryptographicException(Marshal.GetLastWin32Error());
+                Log.Debug(String.Format("Utils.GetPrivateKey: CryptAcquireCertificatePrivateKey. certHandle = {0}, safeCryptProvHandle = {1}", safeCertContext.DangerousGetHandle(), safeCryptProvHandle.DangerousGetHandle()));
+
+                // The key container is found from the certificate's provider-info property. The
+                // compare flag requires its public key to match the certificate.
+                if (!(
+                    CAPISafe.CryptAcquireCertificatePrivateKey(safeCertContext, CAPIBase.CRYPT_ACQUIRE_USE_PROV_INFO_FLAG | CAPIBase.CRYPT_ACQUIRE_COMPARE_KEY_FLAG, IntPtr.Zero, ref safeCryptProvHandle, ref dwKeySpec, ref bReleaseContext)
+                    ))
+                {
+                    Log.Debug(String.Format("Utils.GetPrivateKey: CryptAcquireCertificatePrivateKey failed. certHandle = {0}, safeCryptProvHandle = {1}", safeCertContext.DangerousGetHandle(), safeCryptProvHandle.DangerousGetHandle()));
+                    throw new CryptographicException(Marshal.GetLastWin32Error());
+                }
+                Log.Debug(String.Format("Utils.GetPrivateKey: CryptAcquireCertificatePrivateKey succeded. certHandle = {0}, safeCryptProvHandle = {1}", safeCertContext.DangerousGetHandle(), safeCryptProvHandle.DangerousGetHandle()));
             }
-            Log.Debug(String.Format("Utils.GetPrivateKey: CryptAcquireCertificatePrivateKey succeded. certHandle = {0}, safeCryptProvHandle = {1}", safeCertContext.DangerousGetHandle(), safeCryptProvHandle.DangerousGetHandle()));
 
             return safeCryptProvHandle;
         }
@@ -589,6 +594,7 @@ namespace IxriVan.Crypto.CryptoAPI
 
                 // One buffer, sized from the first query, is reused for every later name. It is
                 // freed when the using block exits.
+                uint cbBuffer = cbData;
                 using (SafeLocalAllocHandle pbData = Utils.LocalAlloc(0, (IntPtr)(cbData))) {
                     if (!CAPISafe.CryptGetProvParam(hProv, CAPIBase.PP_ENUMCONTAINERS, pbData.DangerousGetHandle(), new IntPtr(&cbData), CAPIBase.CRYPT_FIRST))
                         throw new SeldarexException("GetContainersList: Ошибка перечисления контейнеров CRYPT_FIRST в устройстве");
@@ -597,10 +603,11 @@ namespace IxriVan.Crypto.CryptoAPI
                     listContainer.Add(ByteBufferToString(contName));
 
 
-                    // Each CRYPT_NEXT call overwrites the buffer and cbData with the next name.
-                    // Only error 259 ends the loop normally.
+                    // Each CRYPT_NEXT call gets the whole buffer again and overwrites it and cbData
+                    // with the next name. Only error 259 ends the loop normally.
                     while (true)
                     {
+                        cbData = cbBuffer;
 
                         if (!CAPISafe.CryptGetProvParam(hProv, CAPIBase.PP_ENUMCONTAINERS, pbData.DangerousGetHandle(), new IntPtr(&cbData), CAPIBase.CRYPT_NEXT))
                         {

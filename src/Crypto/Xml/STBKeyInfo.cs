@@ -72,7 +72,7 @@ namespace IxriVan.Crypto.Xml
                     if (!string.IsNullOrEmpty(IssuerSerial.SerialNumber))
                     {
                         // validOnly is false, so expired or untrusted certificates still match.
-                        X509Certificate2Collection certs = Certificates.Find(X509FindType.FindByIssuerName,
+                        X509Certificate2Collection certs = Certificates.Find(X509FindType.FindByIssuerDistinguishedName,
                             IssuerSerial.IssuerName, false).Find(X509FindType.FindBySerialNumber,
                             IssuerSerial.SerialNumber, false);
                         if (certs.Count > 0)

@@ -44,7 +44,7 @@ namespace IxriVan.Crypto.Xml
 
         public STBSignedXml(string xml, VerifyOptions options)
         {
-            _document = new XmlDocument();
+            _document = new XmlDocument { PreserveWhitespace = true };
             // Malformed XML throws here and is not caught.
             _document.LoadXml(xml);
             _options = options;

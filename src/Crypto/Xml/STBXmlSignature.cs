@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Xml;
@@ -80,6 +81,9 @@ namespace IxriVan.Crypto.Xml
 						if (e.MoveNext())
 						{
 							DataObject dataObject = (DataObject)e.Current;
+							// A time in an Object that no signed reference covers counts as none.
+							if (!_signed.SignedInfo.References.Cast<Reference>().Any(r => r.Uri == "#" + dataObject.Id))
+								return System.DateTime.MinValue;
 							XmlNodeList nodeLists = dataObject.GetXml().GetElementsByTagName("SigningTime");
 							if (nodeLists.Count > 0)
 							{
@@ -167,8 +171,8 @@ namespace IxriVan.Crypto.Xml
                     Log.Error("Сообщение об ошибке: {0}", ex);
                     return -13;
 				}
-				// The certificate is judged at the signing time read from the document, not at the
-				// current time.
+				// The certificate is judged at the signed signing time read from the document, or at
+				// the current time when there is none.
 				if ((_options & VerifyOptions.CheckCertificate) != 0)
 					return CertificateUtils.VerifyCertificate(KeyInfo.Certificate, this.SigningTime, _options);
 				else
