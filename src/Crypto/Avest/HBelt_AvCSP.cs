@@ -105,9 +105,10 @@ namespace IxriVan.Crypto.Avest
         }
 
         /// <summary>
-        /// Читает значение хэша (HP_HASHVAL) и закрывает идентификатор хэша.
+        /// Читает значение хэша (HP_HASHVAL) и закрывает идентификатор хэша; им же пользуется
+        /// STB_1176_1_AvCSP.
         /// </summary>
-        private static unsafe byte[] _EndHash(SafeHashHandle hHash)
+        internal static unsafe byte[] _EndHash(SafeHashHandle hHash)
         {
             try
             {

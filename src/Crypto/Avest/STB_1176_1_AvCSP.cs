@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using IxriVan.Crypto.CryptoAPI;
@@ -131,30 +130,11 @@ namespace IxriVan.Crypto.Avest
         }
 
         /// <summary>
-        /// Читает значение хэша (HP_HASHVAL) и закрывает идентификатор хэша.
+        /// Читает значение хэша (HP_HASHVAL) и закрывает идентификатор хэша, как HBelt_AvCSP.
         /// </summary>
-        private static unsafe byte[] _EndHash(SafeHashHandle hHash)
+        private static byte[] _EndHash(SafeHashHandle hHash)
         {
-            try
-            {
-                uint cbHash = 0;
-                if (!CAPISafe.CryptGetHashParam(hHash, CAPIBase.HP_HASHVAL, IntPtr.Zero, new IntPtr(&cbHash), 0))
-                {
-                    throw new CryptographicException(Marshal.GetLastWin32Error());
-                }
-                using (var ptrHash = Utils.LocalAlloc(0, new IntPtr(cbHash)))
-                {
-                    if (!CAPISafe.CryptGetHashParam(hHash, CAPIBase.HP_HASHVAL, ptrHash.DangerousGetHandle(), new IntPtr(&cbHash), 0))
-                    {
-                        throw new CryptographicException(Marshal.GetLastWin32Error());
-                    }
-                    return Utils.PtrToByte(ptrHash.DangerousGetHandle(), cbHash);
-                }
-            }
-            finally
-            {
-                hHash.Dispose();
-            }
+            return HBelt_AvCSP._EndHash(hHash);
         }
 
         /// <summary>
