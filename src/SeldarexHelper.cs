@@ -259,11 +259,10 @@ namespace IxriVan
             // Xml:
             else
             {
-                // Only signerId is referenced. The flag value 7 is passed through as
-                // SignatureOptions.
+                // Only signerId is referenced. FullSignature is passed through as the flags.
                 string[] references = new string[] { signerId };
                 signFormat = "XMLDSig";
-                signResult = Crypto.SignedXml.SignXml(result, null, references, 7, out signedXml);
+                signResult = Crypto.SignedXml.SignXml(result, null, references, (uint) Crypto.Xml.SignatureOptions.FullSignature, out signedXml);
             }
 
             // On failure xml stays unchanged. The reason has already been queued as a message or

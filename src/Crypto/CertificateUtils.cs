@@ -132,9 +132,9 @@ namespace IxriVan.Crypto
                 ProviderType = 0,
             };
 
-            // PreferredProvider 0 means Bign, and any other value means Bel Pro. These names must
+            // PROV_AVBIGN means Bign, and any other value means Bel Pro. These names must
             // match the PROV_AVEST_* constants in SeldarexHelper.
-            string selTypeName = SeldarexHelper.Settings.PreferredProvider == 0 ?
+            string selTypeName = SeldarexHelper.Settings.PreferredProvider == AppSettings.PROV_AVBIGN ?
                             "Avest CSP Bign" : "Avest CSP Bel Pro";
             // Перебираем все CSP с подходящими типами провайдеров:
             foreach (MtCspProvider provider in MtGetKnownProvidersList())

@@ -267,9 +267,9 @@ namespace IxriVan.Crypto.Avest
         {
             var safeHHash = SafeHashHandle.InvalidHandle;
             Log.Debug("Bign_AvCSP._VerifyHash: CryptCreateHash");
-            // 0x8033 is the same algorithm id HBelt_AvCSP uses, so rgbHash must come from that
+            // CALG_BELT_HASH is the same algorithm id HBelt_AvCSP uses, so rgbHash must come from that
             // hash to verify.
-            if (!CAPISafe.CryptCreateHash(hProv, 0x8033, SafeKeyHandle.InvalidHandle, 0, ref safeHHash))
+            if (!CAPISafe.CryptCreateHash(hProv, AvCSP.CALG_BELT_HASH, SafeKeyHandle.InvalidHandle, 0, ref safeHHash))
             {
                 Log.Debug(string.Format("Bign_AvCSP._VerifyHash: CryptCreateHash failed. provHandle = {0}", hProv.DangerousGetHandle()));
                 throw new CryptographicException(Marshal.GetLastWin32Error());
@@ -311,7 +311,7 @@ namespace IxriVan.Crypto.Avest
         private static unsafe byte[] _SignHash(SafeProvHandle hProv, byte[] hash)
         {
             var safeHHash = SafeHashHandle.InvalidHandle;
-            if (!CAPISafe.CryptCreateHash(hProv, 0x8033, SafeKeyHandle.InvalidHandle, 0, ref safeHHash))
+            if (!CAPISafe.CryptCreateHash(hProv, AvCSP.CALG_BELT_HASH, SafeKeyHandle.InvalidHandle, 0, ref safeHHash))
             {
                 throw new CryptographicException(Marshal.GetLastWin32Error());
             }

@@ -24,7 +24,7 @@ namespace IxriVan.Crypto.Avest
             Log.Debug("HBelt_AvCSP: CryptCreateHash");
             // Created on the shared static provider, so every instance depends on that provider
             // staying open.
-            if (!CAPISafe.CryptCreateHash(AvCSP.StaticProv, 0x8033, SafeKeyHandle.InvalidHandle, 0,
+            if (!CAPISafe.CryptCreateHash(AvCSP.StaticProv, AvCSP.CALG_BELT_HASH, SafeKeyHandle.InvalidHandle, 0,
                                                         ref safeHHash))
             {
                 Log.Debug(string.Format("HBelt_AvCSP: CryptCreateHash failed. provHandle = {0}", AvCSP.StaticProv.DangerousGetHandle()));
@@ -42,7 +42,7 @@ namespace IxriVan.Crypto.Avest
             {
                 var safeHHash = SafeHashHandle.InvalidHandle;
                 Log.Debug("HBelt_AvCSP.Initialize: CryptCreateHash");
-                if (!CAPISafe.CryptCreateHash(AvCSP.StaticProv, 0x8033, SafeKeyHandle.InvalidHandle, 0,
+                if (!CAPISafe.CryptCreateHash(AvCSP.StaticProv, AvCSP.CALG_BELT_HASH, SafeKeyHandle.InvalidHandle, 0,
                                                         ref safeHHash))
                 {
                     Log.Debug(string.Format("HBelt_AvCSP.Initialize: CryptCreateHash failed. provHandle = {0}", AvCSP.StaticProv.DangerousGetHandle()));

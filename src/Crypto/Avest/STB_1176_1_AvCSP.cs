@@ -19,11 +19,11 @@ namespace IxriVan.Crypto.Avest
         {
             var safeHHash = SafeHashHandle.InvalidHandle;
             Log.Debug("STB_1176_1_AvCSP: CryptCreateHash");
-            // 0x8028 is the algorithm id for this hash; it differs from the 0x8033 used by
+            // CALG_BHF is the algorithm id for this hash; it differs from the CALG_BELT_HASH used by
             // HBelt_AvCSP.
             if (!CAPISafe.CryptCreateHash(
                     AvCSP.StaticProv,
-                    0x8028,
+                    AvCSP.CALG_BHF,
                     SafeKeyHandle.InvalidHandle,
                     0,
                     ref safeHHash))
@@ -59,7 +59,7 @@ namespace IxriVan.Crypto.Avest
                 Log.Debug("STB_1176_1_AvCSP.Initialize: CryptCreateHash");
                 if (!CAPISafe.CryptCreateHash(
                         AvCSP.StaticProv,
-                        0x8028,
+                        AvCSP.CALG_BHF,
                         SafeKeyHandle.InvalidHandle,
                         0,
                         ref safeHHash))

@@ -568,7 +568,7 @@ namespace IxriVan.Crypto.CryptoAPI
             byte[] contName;
             // Asks for the value with the CRYPT_FIRST flag. A failure is raised here instead of
             // being returned as false.
-            if (!GetProvParam(hProv, 2, CAPIBase.CRYPT_FIRST, out contName))
+            if (!GetProvParam(hProv, CAPIBase.PP_ENUMCONTAINERS, CAPIBase.CRYPT_FIRST, out contName))
                 throw new CryptographicException(Marshal.GetLastWin32Error());
             // Bytes are decoded with the ANSI code page. Unlike ByteBufferToString, nothing is cut
             // at a NUL character.

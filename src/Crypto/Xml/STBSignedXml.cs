@@ -72,38 +72,39 @@ namespace IxriVan.Crypto.Xml
         }
 
         /// <summary>
-        /// Return codes: 0 success; -3 no certificate or no public key id; -4 no references; -13 no
-        /// signature or digest method for the certificate; -1 any exception, which is logged. An
-        /// empty references array fails at references[0] and returns -1.
+        /// Return codes: OperationSucceeded; CertificateNotFound for no certificate or no public key
+        /// id; WrongArgument for no references; UnsupportedSignatureAlgorithm for no signature or
+        /// digest method for the certificate; InternalError for any exception, which is logged. An
+        /// empty references array fails at references[0] and returns InternalError.
         /// </summary>
         private int _ComputeSignature(X509Certificate2 certificate, string[] references, SignatureOptions options)
         {
             try
             {
                 if (certificate == null)
-                    return -3;
+                    return (int) ErrorCode.CertificateNotFound;
 
                 var signedXml = new SignedXmlWithId(_document);
 
                 if (references == null) // Если не указаны ссылки
-                    return -4;
+                    return (int) ErrorCode.WrongArgument;
 
                 string signatureMethod = CertificateUtils.GetSignatureMethod(certificate);
                 string digestMethod = CertificateUtils.GetDigestMethod(certificate);
                 if (signatureMethod == null || digestMethod == null)
-                    return -13;
+                    return (int) ErrorCode.UnsupportedSignatureAlgorithm;
 
                 // Пока только одна подпись
                 signedXml.Signature.Id = "SID-" + references[0];
                 // Ids derive from the first reference. For "doc1" the signature Id is "SID-doc1"
                 // and the time object Id is "TSID-doc1".
-                signedXml.Signature.SignedInfo.SignatureMethod = CertificateUtils.GetSignatureMethod(certificate);
+                signedXml.Signature.SignedInfo.SignatureMethod = signatureMethod;
 
                 // Добавляем ссылки на подписываемые блоки
                 foreach (string referenceElement in references)
                 {
                     // A "#id" URI is resolved through SignedXmlWithId.GetIdElement. An ambiguous
-                    // id throws there and ends up as -1.
+                    // id throws there and ends up as InternalError.
                     var reference = new Reference("#" + referenceElement);
                     reference.DigestMethod = digestMethod;
                     // Canonical XML without comments is applied before hashing each element.
@@ -154,7 +155,7 @@ namespace IxriVan.Crypto.Xml
 
                 var subjectKeyId = Utils.GetPublicKeyId(certificate);
                 if (subjectKeyId == null)
-                    return -3;
+                    return (int) ErrorCode.CertificateNotFound;
                 keyInfoData.AddSubjectKeyId(subjectKeyId);
 
                 var keyInfo = new KeyInfo();
@@ -173,17 +174,17 @@ namespace IxriVan.Crypto.Xml
 
                     // The signature is appended as the last child of the referenced element's
                     // parent, outside the element, so the element's digest stays valid. An id that
-                    // finds no element throws here and returns -1.
+                    // finds no element throws here and returns InternalError.
                     signedXml.GetIdElement(_document, references[0]).ParentNode.
                         AppendChild(signedXml.GetXml());
                 }
 
-                return 0;
+                return (int) ErrorCode.OperationSucceeded;
             }
             catch (Exception ex)
             {
                 Log.Error("Сообщение об ошибке: {0}", ex);
-                return -1;
+                return (int) ErrorCode.InternalError;
             }
         }
 

@@ -144,44 +144,45 @@ namespace IxriVan.Crypto.Xml
 		}
 
 		/// <summary>
-		/// 0 means verified, -3 no certificate, -12 signature mismatch, -13 no key or a failure
-		/// while checking, and -1 any other failure. With CheckCertificate set, a valid signature
-		/// returns the certificate check result instead of 0.
+		/// OperationSucceeded means verified, CertificateNotFound no certificate, InvalidSignature a
+		/// signature mismatch, UnsupportedSignatureAlgorithm no key or a failure while checking, and
+		/// InternalError any other failure. With CheckCertificate set, a valid signature returns the
+		/// certificate check result instead of OperationSucceeded.
 		/// </summary>
 		private int VerifySignature()
 		{
 			try
 			{
 				if (KeyInfo.Certificate == null)
-					return -3;
+					return (int) ErrorCode.CertificateNotFound;
 
 				try
 				{
 					using (AsymmetricAlgorithm key = CertificateUtils.GetPublicKey(KeyInfo.Certificate))
 					{
 						if (key == null)
-							return -13;
+							return (int) ErrorCode.UnsupportedSignatureAlgorithm;
 						
 						if (!this._signed.CheckSignature(key))
-							return -12;
+							return (int) ErrorCode.InvalidSignature;
 					}
 				}
 				catch (Exception ex)
 				{
                     Log.Error("Сообщение об ошибке: {0}", ex);
-                    return -13;
+                    return (int) ErrorCode.UnsupportedSignatureAlgorithm;
 				}
 				// The certificate is judged at the signed signing time read from the document, or at
 				// the current time when there is none.
 				if ((_options & VerifyOptions.CheckCertificate) != 0)
 					return CertificateUtils.VerifyCertificate(KeyInfo.Certificate, this.SigningTime, _options);
 				else
-					return 0;
+					return (int) ErrorCode.OperationSucceeded;
 			}
 			catch(Exception ex)
 			{
                 Log.Error("Сообщение об ошибке: {0}", ex);
-                return -1;
+                return (int) ErrorCode.InternalError;
 			}
 		}
 	}

@@ -52,79 +52,79 @@ namespace IxriVan.Crypto.Xml
         {
             try
             {
-                // Status 0 is the only valid state. Each listed negative code adds a reason line.
+                // OperationSucceeded is the only valid state. Each listed error code adds a reason line.
                 // Any other value gets only the generic "invalid" text.
                 int signatureStatus = m_signature.Status;
 
                 switch (signatureStatus)
                 {
-                    case -19:
+                    case (int) ErrorCode.CertificateRevoked:
                         lblStatus.Text =
                             "Эта электронная цифровая подпись недействительна." +
                             Environment.NewLine + "Сертификат открытого ключа отозван.";
                         break;
 
-                    case -18:
+                    case (int) ErrorCode.RevokationStatusIsUnknown:
                         lblStatus.Text =
                             "Эта электронная цифровая подпись недействительна." +
                             Environment.NewLine + "Невозможно проверить статус отзыва сертификата.";
                         break;
 
-                    case -17:
+                    case (int) ErrorCode.RootCACertificateNotFound:
                         lblStatus.Text =
                             "Эта электронная цифровая подпись недействительна." +
                             Environment.NewLine + "Сертификат Центра сертификации недействителен.";
                         break;
 
-                    case -16:
+                    case (int) ErrorCode.CACertificateNotFound:
                         lblStatus.Text =
                             "Эта электронная цифровая подпись недействительна." +
                             Environment.NewLine + "Не найден сертификат Центра сертификации.";
                         break;
 
-                    case -15:
+                    case (int) ErrorCode.CertificateHasInvalidSignature:
                         lblStatus.Text =
                             "Эта электронная цифровая подпись недействительна." +
                             Environment.NewLine + "ЭЦП сертификата открытого ключа недействительна.";
                         break;
 
-                    case -14:
+                    case (int) ErrorCode.CertificateExpired:
                         lblStatus.Text =
                             "Эта электронная цифровая подпись недействительна." +
                             Environment.NewLine + "Срок действия сертификата истек.";
                         break;
 
-                    case -13:
+                    case (int) ErrorCode.UnsupportedSignatureAlgorithm:
                         lblStatus.Text =
                             "Эта электронная цифровая подпись недействительна." +
                             Environment.NewLine + "Не найден сертификат открытого ключа.";
                         break;
 
-                    case -12:
+                    case (int) ErrorCode.InvalidSignature:
                         lblStatus.Text =
                             "Эта электронная цифровая подпись недействительна." +
                             Environment.NewLine + "Неверное значение электронной цифровой подписи.";
                         break;
 
-                    case -11:
+                    case (int) ErrorCode.CannotFindSignatureDataCorrespondingSelector:
                         lblStatus.Text =
                             "Эта электронная цифровая подпись недействительна." +
                             Environment.NewLine + "Отсутствуют данные электронной цифровой подписи.";
                         break;
 
-                    case -3:
+                    case (int) ErrorCode.CertificateNotFound:
                         lblStatus.Text =
                             "Эта электронная цифровая подпись недействительна." +
                             Environment.NewLine + "Не найден действительный сертификат пользователя.";
                         break;
 
-                    case -1:
+                    case (int) ErrorCode.InternalError:
                         lblStatus.Text =
                             "Эта электронная цифровая подпись недействительна." +
                             Environment.NewLine + "Внутренняя ошибка при проверке подписи.";
                         break;
 
-                    case 0:
+                    case (int) ErrorCode.OperationSucceeded:
                         lblStatus.Text = "Эта электронная цифровая подпись действительна.";
                         break;
 
