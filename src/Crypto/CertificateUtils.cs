@@ -42,8 +42,7 @@ namespace IxriVan.Crypto
             // null.
             if (signatureMethod == "http://www.w3.org/2001/04/xmldsig-more#bign-with-hbelt")
             {
-                Bign_AvCSP key = new Bign_AvCSP(serialNumber);
-                return key;
+                return new Bign_AvCSP(serialNumber);
             }
 			return null;
 		}

@@ -129,7 +129,7 @@ namespace IxriVan.Crypto.Avest
                     null,
                     AvCSP.seldarexProvider.ProviderName,
                     AvCSP.seldarexProvider.ProviderType,
-                    unchecked((uint)CAPIConstants.CRYPT_VERIFYCONTEXT)))
+                    CAPIConstants.CRYPT_VERIFYCONTEXT))
             {
                 Log.Debug("Bign_AvCSP.Create: CryptAcquireContext failed.");
                 throw new CryptographicException(Marshal.GetLastWin32Error());

@@ -138,9 +138,8 @@ namespace IxriVan.Crypto.CryptoAPI
         /// <returns></returns>
         internal static String EncodeHexString(byte[] sArray, uint start, uint end)
         {
-            String result = null;
             if (sArray == null)
-                return result;
+                return null;
             // The range is [start, end), with end exclusive. start must not exceed end, because
             // the uint subtraction would wrap. Two chars are emitted per byte.
             char[] hexOrder = new char[(end - start) * 2];
@@ -181,9 +180,8 @@ namespace IxriVan.Crypto.CryptoAPI
         /// <returns></returns>
         internal static String EncodeHexStringFromInt(byte[] sArray, uint start, uint end)
         {
-            String result = null;
             if (sArray == null)
-                return result;
+                return null;
             // Same range rule as EncodeHexString: [start, end) with start no greater than end.
             char[] hexOrder = new char[(end - start) * 2];
             uint digit;
@@ -303,9 +301,8 @@ namespace IxriVan.Crypto.CryptoAPI
             Log.Debug(String.Format("Utils.AddCrlToStore: CertControlStore succeded. storeName = {0}, storeHandle = {1}", storeName, safeCertStoreHandle.DangerousGetHandle()));
 
             // Encoding flags must match those used when opening the store.
-            SafeCrlContextHandle safeCrlContext = SafeCrlContextHandle.InvalidHandle;
             Log.Debug(String.Format("Utils.AddCrlToStore: CertCreateCRLContext. storeHandle = {0}, size = {1}", safeCertStoreHandle.DangerousGetHandle(), crl.Length));
-            safeCrlContext = CAPISafe.CertCreateCRLContext(CAPIBase.X509_ASN_ENCODING | CAPIBase.PKCS_7_ASN_ENCODING, ByteToPtr(crl), (uint)crl.Length);
+            SafeCrlContextHandle safeCrlContext = CAPISafe.CertCreateCRLContext(CAPIBase.X509_ASN_ENCODING | CAPIBase.PKCS_7_ASN_ENCODING, ByteToPtr(crl), (uint)crl.Length);
             if ((safeCrlContext == null) || (safeCrlContext.IsInvalid))
             {
                 Log.Debug(String.Format("Utils.AddCrlToStore: CertCreateCRLContext failed. storeHandle = {0}, size = {1}", safeCertStoreHandle.DangerousGetHandle(), crl.Length));

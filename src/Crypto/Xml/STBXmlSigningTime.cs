@@ -28,7 +28,7 @@ namespace IxriVan.Crypto.Xml
 		public XmlNodeList GetNodes()
 		{
 			XmlDocument document = new XmlDocument();
-			XmlElement element = (XmlElement) document.CreateElement("SigningTime", "http://signer.example/STBCrypt");
+			XmlElement element = document.CreateElement("SigningTime", "http://signer.example/STBCrypt");
 			// Written as UTC text, which the SigningTime reader parses back and converts to local
 			// time.
 			element.InnerText = XmlConvert.ToString(_signingTime, XmlDateTimeSerializationMode.Utc);
