@@ -370,7 +370,7 @@ namespace IxriVan
         /// Reversible encoding: the UTF-8 bytes become Base64, then the characters are reversed.
         /// Example: "a" gives "YQ==", which is returned as "==QY".
         /// </summary>
-        public static string StrFrrrr(string text)
+        public static string ToReversedBase64(string text)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(text);
             var base64text = Convert.ToBase64String(bytes).ToCharArray();
@@ -380,10 +380,10 @@ namespace IxriVan
         }
 
         /// <summary>
-        /// Inverse of StrFrrrr. Input that is not reversed Base64 makes FromBase64String throw
+        /// Inverse of ToReversedBase64. Input that is not reversed Base64 makes FromBase64String throw
         /// FormatException.
         /// </summary>
-        public static string StrUnfrrrr(string text)
+        public static string FromReversedBase64(string text)
         {
             var base64text = text.ToCharArray();
             Array.Reverse(base64text);

@@ -393,7 +393,7 @@ namespace IxriVan.Crypto.Avest
 
         private static unsafe string _GetPublicKeyId(SafeProvHandle hProv)
         {
-            var pcbPubKeyInfo = SafeLocalAllocHandle.InvalidHandle;
+            var ptrPubKeyInfo = SafeLocalAllocHandle.InvalidHandle;
             uint cbPubKeyInfo = 0;
             // First call with a null buffer only asks for the required size in cbPubKeyInfo.
             if (!CAPISafe.CryptExportPublicKeyInfo(
@@ -410,12 +410,12 @@ namespace IxriVan.Crypto.Avest
             {
                 // A fixed 1 MiB buffer is allocated; the size from the first call is passed as the
                 // available length.
-                pcbPubKeyInfo = Utils.LocalAlloc(0, new IntPtr(0x100000));
+                ptrPubKeyInfo = Utils.LocalAlloc(0, new IntPtr(0x100000));
                 if (!CAPISafe.CryptExportPublicKeyInfo(
                         hProv,
                         CAPIConstants.AT_SIGNATURE,
                         CAPIConstants.PKCS_7_ASN_ENCODING | CAPIConstants.X509_ASN_ENCODING,
-                        pcbPubKeyInfo.DangerousGetHandle(),
+                        ptrPubKeyInfo.DangerousGetHandle(),
                         new IntPtr(&cbPubKeyInfo)))
                 {
                     throw new CryptographicException(Marshal.GetLastWin32Error());
@@ -423,12 +423,12 @@ namespace IxriVan.Crypto.Avest
 
                 // The structure's pointers point into the same buffer, so the key bytes must be
                 // copied before the buffer is freed in finally.
-                var pPubKeyInfo = (CAPIBase.CERT_PUBLIC_KEY_INFO)Marshal.PtrToStructure(pcbPubKeyInfo.DangerousGetHandle(), typeof(CAPIBase.CERT_PUBLIC_KEY_INFO));
-                return Hex.EncodeHexString(new SHA1Managed().ComputeHash(Utils.PtrToByte(pPubKeyInfo.PublicKey.pbData, pPubKeyInfo.PublicKey.cbData)));
+                var pubKeyInfo = (CAPIBase.CERT_PUBLIC_KEY_INFO)Marshal.PtrToStructure(ptrPubKeyInfo.DangerousGetHandle(), typeof(CAPIBase.CERT_PUBLIC_KEY_INFO));
+                return Hex.EncodeHexString(new SHA1Managed().ComputeHash(Utils.PtrToByte(pubKeyInfo.PublicKey.pbData, pubKeyInfo.PublicKey.cbData)));
             }
             finally
             {
-                pcbPubKeyInfo.Close();
+                ptrPubKeyInfo.Close();
             }
         }
 
