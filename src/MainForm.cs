@@ -88,10 +88,14 @@ namespace IxriVan
         }
 
         /// <summary>
-        /// Диалоги подписи и сохранения модальны, поэтому таймер на это время остановлен.
+        /// Пока поток HTTP-сервиса подписывает (SeldarexHelper.SignLock занят), тик пропускается и журнал
+        /// не трогается: сообщения разберёт следующий тик. Диалоги подписи и сохранения модальны, поэтому
+        /// таймер на это время остановлен, а SignLock удерживается, чтобы сервис не начал подпись.
         /// </summary>
         private void timer_Tick(object sender, EventArgs e)
         {
+            if (!System.Threading.Monitor.TryEnter(SeldarexHelper.SignLock))
+                return;
             timer.Stop();
             try
             {
@@ -106,6 +110,7 @@ namespace IxriVan
             }
             finally
             {
+                System.Threading.Monitor.Exit(SeldarexHelper.SignLock);
                 timer.Start();
             }
         }

@@ -24,6 +24,11 @@ namespace IxriVan
         // Текущие параметры приложения:
         public static AppSettings Settings = new AppSettings();
 
+        // Поток HTTP-сервиса держит его, пока подписывает, таймер главного окна - пока разбирает очередь:
+        // под Mono окна обоих потоков читают одно соединение X, и диалог одного не должен открываться,
+        // пока другой работает с окном.
+        public static readonly object SignLock = new object();
+
         // для "случайной" отправки запроса:
         private static Random random = new Random();
 

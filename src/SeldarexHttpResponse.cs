@@ -75,12 +75,13 @@ namespace IxriVan
             SetError("Не удалось подписать XML-файл. Смотрите сообщения в IxriVan.");
             try
             {
-                if (SeldarexHelper.Sign(ref xml))
-                {
-                    SignedXml = xml;
-                    SetSuccess();
-                    SeldarexHelper.AddMessageTask("Отправка подписанного XML назад в Систему SELDAREX");
-                }
+                lock (SeldarexHelper.SignLock)
+                    if (SeldarexHelper.Sign(ref xml))
+                    {
+                        SignedXml = xml;
+                        SetSuccess();
+                        SeldarexHelper.AddMessageTask("Отправка подписанного XML назад в Систему SELDAREX");
+                    }
             }
             catch (SeldarexException ex)
             {
